@@ -1,0 +1,4 @@
+using System.Reflection;
+
+[assembly: AssemblyTitle("PelteTec")]
+[assembly: AssemblyVersion("2.7.0.0")]
