@@ -48,7 +48,7 @@ namespace LandaTix
             Controls.Add(red);
             // The top-right position needs the final ClientSize and the DPI scaling, so it is set
             // on Load and not in the constructor.
-            Load += (s, e) => { red.Location = new Point(ClientSize.Width - red.Width - LogicalToDeviceUnits(10), LogicalToDeviceUnits(10)); red.BringToFront(); };
+            Load += (s, e) => { int d = (int)Math.Round(10 * CurrentAutoScaleDimensions.Width / AutoScaleDimensions.Width); red.Location = new Point(ClientSize.Width - red.Width - d, d); red.BringToFront(); };
             ControlBox = false;
             ShowInTaskbar = false;
             TopMost = false;

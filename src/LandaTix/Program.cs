@@ -13,13 +13,15 @@ namespace LandaTix
         public const string Name = "LandaTix";
         public const string DisplayName = "LandaTix";
         public const string Host = "portal.example";
-        public const string Url = "https://portal.example/";
-        public const string ManifestUrl = Url + "guncelleme/surum.json";
+        // LANDATIX_URL and LANDATIX_PUBLIC_KEY point the program at another portal, such as the
+        // update server stand-in on this machine; a restarted program inherits them.
+        public static string Url { get { return Environment.GetEnvironmentVariable("LANDATIX_URL") ?? "https://portal.example/"; } }
+        public static string ManifestUrl { get { return Url + "guncelleme/surum.json"; } }
         /// <summary>
         /// Under HKCU, so the entry is per user and needs no elevation.
         /// </summary>
         public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LandaTixYggdrasil";
-        public const string PublicKeyXml = "<RSAKeyValue><Modulus>2/TqQKyxAYKZNGVkwASlpUVxjUFctop3WKcmOIhGEku6mOx+PUqDCP+NqaSGqiwRaWSfM2frEkzTKR2IdZxqhTrScK2H59PLliHFQ66k9n+WyuNzfXhWNT4IQqBgq1uabjpEKjNcLWqu/lgfVTcW1L8ECaoBR9EzjpbNqYvRdowgyLW7m9XeTkcmOt4kObL7qYq7uUZ0AHsmDKBbsgWcaEG1naTxSV3vqBG7E4xlP+yn3G9xiH9YKWYAB4ZV04M5ER6wU2sdjzrO9TjjYHyxGbUASBLiZ6CwRuLAEYURURJdQsbsmdQ8uWAdry7xd6DBziOvtq6afaqcBHfB8ZnUl6oe/P5EytMK/rvzm6rW/pY4lKVOeeb5Fl8Ffu/tlg0jl32BlVmBZanxqTU6aYx9MY5wEqEVImttQFWgwL1CocjLggEfGDMryBFG+Ok0PU8sldVpMKGh7DeibDLu2bMuOf4QiQPlZdWxWr14LeUxR09bMzJTuW7UNVNwAmN3+OVZ</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        public static string PublicKeyXml { get { return Environment.GetEnvironmentVariable("LANDATIX_PUBLIC_KEY") ?? "<RSAKeyValue><Modulus>2/TqQKyxAYKZNGVkwASlpUVxjUFctop3WKcmOIhGEku6mOx+PUqDCP+NqaSGqiwRaWSfM2frEkzTKR2IdZxqhTrScK2H59PLliHFQ66k9n+WyuNzfXhWNT4IQqBgq1uabjpEKjNcLWqu/lgfVTcW1L8ECaoBR9EzjpbNqYvRdowgyLW7m9XeTkcmOt4kObL7qYq7uUZ0AHsmDKBbsgWcaEG1naTxSV3vqBG7E4xlP+yn3G9xiH9YKWYAB4ZV04M5ER6wU2sdjzrO9TjjYHyxGbUASBLiZ6CwRuLAEYURURJdQsbsmdQ8uWAdry7xd6DBziOvtq6afaqcBHfB8ZnUl6oe/P5EytMK/rvzm6rW/pY4lKVOeeb5Fl8Ffu/tlg0jl32BlVmBZanxqTU6aYx9MY5wEqEVImttQFWgwL1CocjLggEfGDMryBFG+Ok0PU8sldVpMKGh7DeibDLu2bMuOf4QiQPlZdWxWr14LeUxR09bMzJTuW7UNVNwAmN3+OVZ</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"; } }
         public const string ClientToken = "CLIENT_TOKEN_PLACEHOLDER";
         /// <summary>
         /// With version 1.2.3 this gives "YggdrasilApp/1.2.3 (" + ClientToken + ")".

@@ -53,7 +53,7 @@ namespace LandaTix
                 string ts = "?t=" + DateTime.UtcNow.Ticks;   // önbellek kırıcı
                 string sig = null, tag = null;
                 byte[] body;
-                using (var req = new HttpRequestMessage(HttpMethod.Get, "https://updates.example/guncelleme/surum.json" + ts))
+                using (var req = new HttpRequestMessage(HttpMethod.Get, App.ManifestUrl + ts))
                 {
                     // If-None-Match is sent only when a verified body and its signature are cached
                     // to fall back on.
@@ -75,14 +75,14 @@ namespace LandaTix
                             body = await resp.Content.ReadAsByteArrayAsync();
                             // The signature is fetched separately with the same cache buster. A
                             // failure here also throws out of Fetch.
-                            sig = await http.GetStringAsync("https://updates.example/guncelleme/surum.json.sig" + ts);
+                            sig = await http.GetStringAsync(App.ManifestUrl + ".sig" + ts);
                             tag = resp.Headers.ETag?.ToString();
                         }
                     }
                 }
-                using (var pub = new System.Security.Cryptography.RSACng())
+                using (var pub = System.Security.Cryptography.RSA.Create())
                 {
-                    pub.FromXmlString(PublicKey);
+                    pub.FromXmlString(App.PublicKeyXml);
                     bool ok = pub.VerifyData(body, Convert.FromBase64String(sig.Trim()), System.Security.Cryptography.HashAlgorithmName.SHA256,
                         System.Security.Cryptography.RSASignaturePadding.Pkcs1);
                     // On a bad signature the ETag is dropped, so the next request downloads in
