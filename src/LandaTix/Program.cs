@@ -65,7 +65,7 @@ namespace LandaTix
                 return 1;
             }
         }
-   }
+    }
 
     static class Setup
     {
@@ -145,13 +145,13 @@ namespace LandaTix
             object shell = Activator.CreateInstance(t);
             try
             {
-                object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { link });
+                object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { link });
                 Type st = sc.GetType();
-                st.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { App.InstalledExe });
-                st.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { App.InstallDir });
-                st.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Path.Combine(App.InstallDir, "LandaTix-Orange.ico") + ",0" });
-                st.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { App.DisplayName });
-                st.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+                st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { App.InstalledExe });
+                st.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { App.InstallDir });
+                st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { Path.Combine(App.InstallDir, "LandaTix-Orange.ico") + ",0" });
+                st.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { App.DisplayName });
+                st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
                 System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc);
             }
             finally { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); }
@@ -278,7 +278,7 @@ namespace LandaTix
                 if (await System.Threading.Tasks.Task.WhenAny(t, System.Threading.Tasks.Task.Delay(8000)) == t) m = t.Result;
             }
             catch { }
-            if (m != null) { try { System.IO.File.WriteAllText(App.StateFile("gorulen_surum.txt"), m.Version); } catch { } }
+            if (m != null) { try { File.WriteAllText(App.StateFile("gorulen_surum.txt"), m.Version); } catch { } }
             launcher.UpdateDone();
             main = new MainForm();
             // Login and Ready can arrive in either order, and whichever comes second reveals the
