@@ -39,7 +39,7 @@ namespace LandaTix
             ForeColor = Color.FromArgb(230, 230, 230);
             Font = new Font("Segoe UI", 10.5f);
             FormBorderStyle = FormBorderStyle.None;
-            Paint += (s, e) => { using (var b = new Pen(Color.FromArgb(110, 90, 48))) e.Graphics.DrawRectangle(b, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1); };
+            Paint += (s, e) => { using (var pen = new Pen(Color.FromArgb(110, 90, 48))) e.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1); };
             // Penceredeki kırmızı ışık yalnız bu diyaloğu gizler (geri sayım sürer).
             var red = new TrafficLights(false);
             // Hide only makes the window invisible. The timer keeps running, so Finished still

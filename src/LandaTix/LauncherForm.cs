@@ -26,7 +26,7 @@ namespace LandaTix
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(440, 280);
             Padding = new Padding(1);   // keeps the docked children off the gold border
-            Paint += (s, e) => { using (var b = new Pen(Color.FromArgb(110, 90, 48))) e.Graphics.DrawRectangle(b, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1); };
+            Paint += (s, e) => { using (var pen = new Pen(Color.FromArgb(110, 90, 48))) e.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1); };
             // Kırmızı ışık pencereyi kapatır; bağlamın ana penceresi buyken program da kapanır.
             var lights = new TrafficLights(true);
             lights.CloseClick += Close;

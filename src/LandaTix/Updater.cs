@@ -96,7 +96,7 @@ namespace LandaTix
                     System.Text.Encoding.UTF8.GetString(body)) as Dictionary<string, object>;
                 if (d == null) return null;
                 var m = new Manifest { Version = Str(d, "version") };
-                m.Mandatory = d.TryGetValue("mandatory", out var mv) && mv is bool && (bool)mv;
+                m.Mandatory = d.TryGetValue("mandatory", out var mv) && mv is bool mandatory && mandatory;
                 // Str converts the value to a string, so both 45 and "45" parse. The result is
                 // clamped to 10–600, so 5 becomes 10 and 900 becomes 600. If parsing fails, the
                 // default of 60 is kept.
